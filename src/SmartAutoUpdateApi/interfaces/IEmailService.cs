@@ -1,0 +1,6 @@
+namespace SmartAutoUpdateApi.interfaces;
+
+public interface IEmailService
+{
+    void SendEmail(string subject, string body);
+}
