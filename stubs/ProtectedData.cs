@@ -9,8 +9,7 @@ namespace System.Security.Cryptography
 {
     public enum DataProtectionScope
     {
-        CurrentUser = 0,
-        LocalMachine = 1
+        LocalMachine
     }
 
     public static class ProtectedData
