@@ -57,6 +57,11 @@ namespace IisAutoUpdaterApp
                         await _updaterOrchestrator.RunUpdatesAsync();
                     }
                 }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                {
+                    // Parada normal do serviço durante a espera: não é erro
+                    break;
+                }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Erro crítico ao calcular o agendamento. Verifique se os dias e horários no JSON estão escritos corretamente em inglês. Tentando novamente em 1 hora.");

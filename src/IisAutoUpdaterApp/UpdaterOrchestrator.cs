@@ -115,6 +115,7 @@ namespace IisAutoUpdaterApp
             if (string.IsNullOrEmpty(fileExtension)) fileExtension = ".rar";
 
             var packagePath = Path.Combine(workPath, "package" + fileExtension);
+            var backupTaken = false;
 
             try
             {
@@ -128,6 +129,7 @@ namespace IisAutoUpdaterApp
                 _fileService.ExtractPackage(packagePath, newVersionPath, fileExtension);
 
                 _fileService.CopyDirectory(app.IisSiteDirectory, rollbackPath, true);
+                backupTaken = true;
                 await _fileService.SetAppOfflineAsync(app.IisSiteDirectory);
 
                 _fileService.CopyDirectory(newVersionPath, app.IisSiteDirectory, false);
@@ -137,6 +139,14 @@ namespace IisAutoUpdaterApp
                 var successMsg = "A nova versão foi baixada, extraída e implantada com sucesso no IIS. Zero-Downtime concluído.";
                 var emailSuccess = EmailTemplateBuilder.BuildNotification(app.Name, "SUCESSO (DEPLOY CONCLUÍDO)", $"Atualizada de {currentVersion} para {newVersion}", successMsg, isError: false);
                 _emailService.SendEmail($"[SUCESSO] Atualização - {app.Name}", emailSuccess);
+            }
+            catch (Exception ex) when (!backupTaken)
+            {
+                // FALHA ANTES DO BACKUP: o site não foi alterado, não há o que restaurar; notifica erro
+                _logger.LogWarning("Atualização de {AppName} interrompida antes do backup devido a erro: {Message}", app.Name, ex.Message);
+
+                var emailFalha = EmailTemplateBuilder.BuildNotification(app.Name, "FALHA NA ATUALIZAÇÃO", newVersion, $"A atualização falhou antes do backup (download, extração ou cópia de segurança) e o site não foi alterado; nenhum rollback foi necessário.\nErro original: {ex.Message}", isError: true);
+                _emailService.SendEmail($"[ERRO] Atualização - {app.Name}", emailFalha);
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ public class FileOperationService : IFileOperationService
             if (extension == ".zip")
             {
                 // A extração nativa .NET para ZIP é extremamente rápida e estável.
-                ZipFile.ExtractToDirectory(packagePath, destinationFolder);
+                ZipFile.ExtractToDirectory(packagePath, destinationFolder, overwriteFiles: true);
             }
             else if (extension == ".rar")
             {
