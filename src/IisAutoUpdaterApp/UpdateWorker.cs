@@ -29,9 +29,9 @@ namespace IisAutoUpdaterApp
 
             while (!stoppingToken.IsCancellationRequested)
             {
-                var smartUpdateOptions = _configuration.GetSection("ScheduleSettings").Get<List<ScheduleEntry>>() ?? new List<ScheduleEntry>();
+                var schedules = _configuration.GetSection("ScheduleSettings").Get<List<ScheduleEntry>>() ?? new List<ScheduleEntry>();
 
-                if (smartUpdateOptions == null || !smartUpdateOptions.Any())
+                if (schedules == null || !schedules.Any())
                 {
                     _logger.LogError("Nenhum agendamento encontrado no appsettings.json. Nova tentativa em 1 hora.");
                     await Task.Delay(TimeSpan.FromHours(1), stoppingToken);
@@ -41,7 +41,7 @@ namespace IisAutoUpdaterApp
                 try
                 {
                     // Calcula a data e hora exata do próximo agendamento
-                    var nextRun = GetClosestNextRun(smartUpdateOptions);
+                    var nextRun = GetClosestNextRun(schedules);
                     var delay = nextRun - DateTime.Now;
 
                     _logger.LogInformation("Próxima execução agendada para: {NextRun} (Daqui a {Delay})", nextRun, delay);
