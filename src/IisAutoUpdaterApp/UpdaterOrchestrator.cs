@@ -48,8 +48,7 @@ namespace IisAutoUpdaterApp
 
                     // ETAPA 2: Buscando Metadados de Atualização
                     _logger.LogInformation("Buscando metadados de atualização para {App}...", app.Name);
-                    var update = await _apiClient.GetUpdateMetadataAsync(app.UpdateMetadataEndpoint);
-                    updateInfo = update;
+                    updateInfo = await _apiClient.GetUpdateMetadataAsync(app.UpdateMetadataEndpoint);
 
                     // ETAPA 3: Processando Download e Substituição
                     await ProcessSingleAppAsync(app, currentVersion, updateInfo);
