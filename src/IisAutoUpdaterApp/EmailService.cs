@@ -65,7 +65,7 @@ namespace IisAutoUpdaterApp
                     EnableSsl = true
                 };
 
-                mail.IsBodyHtml = true; // Assumindo que vamos gerar um layout HTML estruturado
+                mail.IsBodyHtml = true;
                 smtp.Send(mail);
 
                 _logger.LogInformation("E-mail enviado com sucesso para a lista de destinatários.");

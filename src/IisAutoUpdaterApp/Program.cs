@@ -22,7 +22,7 @@ namespace IisAutoUpdaterApp
     internal static class Program
     {
         /// <summary>
-        /// O ponto de entrada agora monta o servidor Web/Worker
+        /// O ponto de entrada monta o servidor Web/Worker
         /// e injeta todas as dependências antes de iniciar.
         /// </summary>
         static void Main(string[] args)

@@ -53,7 +53,7 @@ namespace IisAutoUpdaterApp
                     {
                         _logger.LogInformation("Horário agendado atingido. Iniciando deploys...");
 
-                        // Chama o orquestrador que criamos anteriormente!
+                        // Chama o orquestrador
                         await _updaterOrchestrator.RunUpdatesAsync();
                     }
                 }
@@ -74,7 +74,7 @@ namespace IisAutoUpdaterApp
         }
 
         /// <summary>
-        /// Varre a lista de agendamentos (agora com DayOfWeek e Time) e retorna a data/hora mais próxima.
+        /// Varre a lista de agendamentos (DayOfWeek e Time) e retorna a data/hora mais próxima.
         /// </summary>
         private static DateTime GetClosestNextRun(List<ScheduleEntry> schedules)
         {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using IisAutoUpdaterApp; // Para utilizar a classe SecretProtector que criamos
+using IisAutoUpdaterApp; // SecretProtector
 
 namespace SmartAutoUpdateApi.util
 {
@@ -41,7 +41,6 @@ namespace SmartAutoUpdateApi.util
 
                 if (!string.IsNullOrWhiteSpace(rawPassword))
                 {
-                    // Usa a classe que já criamos na etapa anterior
                     var encryptedPassword = SecretProtector.Encrypt(rawPassword);
 
                     // Atualiza os nós do JSON na memória
